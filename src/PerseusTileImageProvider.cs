@@ -19,7 +19,6 @@ namespace Rendario.Applications.Common
     // Rendario namespaces.
     using Rendario.Applications.Common.Utils;
     using Rendario.Common;
-    using Rendario.Imaging.RawImage;
 
     // logging
     using Rendario.Logging;
@@ -351,17 +350,17 @@ namespace Rendario.Applications.Common
 
         protected virtual void ClearImage(Bitmap image)
         {
-            FastImageIO.ClearImage(image);
+            ImageUtilities.ClearImage(image);
         }
 
         protected virtual Bitmap CopyImage(Bitmap srcImage)
         {
-            return FastImageIO.CopyImage(srcImage);
+            return ImageUtilities.CopyImage(srcImage);
         }
 
         protected virtual Bitmap CopyImage(Bitmap srcImage, Bitmap destImage)
         {
-            return FastImageIO.CopyImage(srcImage, destImage);
+            return ImageUtilities.CopyImage(srcImage, destImage);
         }
 
         /// <summary>
@@ -416,7 +415,7 @@ namespace Rendario.Applications.Common
 
             decoder = ConvertLoadedImageToOwnFormat(decoder);
 
-            return Utilities.GetBitmap(decoder);
+            return ImageUtilities.GetBitmap(decoder);
         }
 
         /// <summary>
@@ -489,7 +488,7 @@ namespace Rendario.Applications.Common
 
             // The copy happens outside the cache lock; imageToLoadInto is not yet in the cache, so
             // no other thread can see it half written.
-            Utilities.CopyToBitmap(decoder, imageToLoadInto);
+            ImageUtilities.CopyToBitmap(decoder, imageToLoadInto);
 
             lock(this.imageCache)
             {
@@ -775,12 +774,12 @@ namespace Rendario.Applications.Common
 
         public virtual BitmapSource ConvertDrawnImageToOwnFormat(BitmapSource sourceImage)
         {
-            if (sourceImage.Format != Utilities.ConvertPixelFormat(this.Format))
+            if (sourceImage.Format != ImageUtilities.ConvertPixelFormat(this.Format))
             {
                 var formatted = new FormatConvertedBitmap();
                 formatted.BeginInit();
                 formatted.Source = sourceImage;
-                formatted.DestinationFormat = Utilities.ConvertPixelFormat(this.Format);
+                formatted.DestinationFormat = ImageUtilities.ConvertPixelFormat(this.Format);
                 formatted.EndInit();
                 return formatted;
             }
@@ -792,12 +791,12 @@ namespace Rendario.Applications.Common
 
         protected virtual BitmapSource ConvertLoadedImageToOwnFormat(BitmapSource sourceImage)
         {
-            if (sourceImage.Format != Utilities.ConvertPixelFormat(this.Format))
+            if (sourceImage.Format != ImageUtilities.ConvertPixelFormat(this.Format))
             {
                 var formatted = new FormatConvertedBitmap();
                 formatted.BeginInit();
                 formatted.Source = sourceImage;
-                formatted.DestinationFormat = Utilities.ConvertPixelFormat(this.Format);
+                formatted.DestinationFormat = ImageUtilities.ConvertPixelFormat(this.Format);
                 formatted.EndInit();
                 return formatted;
             }
@@ -815,16 +814,16 @@ namespace Rendario.Applications.Common
         {
             if (this.DiskFormat == PixelFormat.Undefined)
             {
-                this.DiskFormat = Utilities.ConvertPixelFormat(sourceImage.Format);
+                this.DiskFormat = ImageUtilities.ConvertPixelFormat(sourceImage.Format);
             }
             else
             {
-                if (sourceImage.Format != Utilities.ConvertPixelFormat(this.DiskFormat))
+                if (sourceImage.Format != ImageUtilities.ConvertPixelFormat(this.DiskFormat))
                 {
                     var formatted = new FormatConvertedBitmap();
                     formatted.BeginInit();
                     formatted.Source = sourceImage;
-                    formatted.DestinationFormat = Utilities.ConvertPixelFormat(this.DiskFormat);
+                    formatted.DestinationFormat = ImageUtilities.ConvertPixelFormat(this.DiskFormat);
                     formatted.EndInit();
                     return formatted;
                 }
@@ -951,7 +950,7 @@ namespace Rendario.Applications.Common
             Directory.CreateDirectory(Path.GetDirectoryName(filename));
 
             // convert tile image to a BitmapSource
-            BitmapSource bit = Utilities.GetBitmapSource(image);
+            BitmapSource bit = ImageUtilities.GetBitmapSource(image);
 
             bit = this.ConvertSavedImageToDiskFormat(bit);
 
@@ -1342,7 +1341,7 @@ namespace Rendario.Applications.Common
             {
                 this.transformedBitmapBuffer = null;
                 this.bitmapSourceBuffer = new System.Windows.Media.Imaging.WriteableBitmap(
-                    pixelWidth, pixelHeight, 96, 96, pixelFormat, Utilities.ConvertPalette(palette));
+                    pixelWidth, pixelHeight, 96, 96, pixelFormat, ImageUtilities.ConvertPalette(palette));
             }
             else
             {
@@ -1398,7 +1397,7 @@ namespace Rendario.Applications.Common
                 this.transformedBitmapBuffer.EndInit();
             }
 
-            if (this.transformedBitmapBuffer.Format != Utilities.ConvertPixelFormat(this.Format))
+            if (this.transformedBitmapBuffer.Format != ImageUtilities.ConvertPixelFormat(this.Format))
             {
                 if (this.formatBitmapBuffer == null
                     || !this.formatBitmapBuffer.CheckAccess())
@@ -1406,8 +1405,8 @@ namespace Rendario.Applications.Common
                     this.formatBitmapBuffer = new System.Windows.Media.Imaging.FormatConvertedBitmap();
                     this.formatBitmapBuffer.BeginInit();
                     this.formatBitmapBuffer.Source = this.transformedBitmapBuffer;
-                    this.formatBitmapBuffer.DestinationFormat = Utilities.ConvertPixelFormat(this.Format);
-                    this.formatBitmapBuffer.DestinationPalette = Utilities.ConvertPalette(palette);
+                    this.formatBitmapBuffer.DestinationFormat = ImageUtilities.ConvertPixelFormat(this.Format);
+                    this.formatBitmapBuffer.DestinationPalette = ImageUtilities.ConvertPalette(palette);
                     // set AlphaThreshold to 1 because otherwise on some transparent PNG are getting lost
                     formatBitmapBuffer.AlphaThreshold = 1;
                     this.formatBitmapBuffer.EndInit();

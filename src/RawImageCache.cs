@@ -5,7 +5,7 @@ namespace Rendario.Applications.Common
 {
 	/// <summary>A a cache class for storing 'raw image' objects, and managing the
 	/// amount of memory consumed by the cache storage.</summary>
-	public class RawImageCache : MemoryLimitedCache<RawImage>
+	public class RawImageCache : PerseusMemoryLimitedCache<RawImage>
 	{
 		/// <summary>The default RAM (in bytes) allocated for the cache memory:
 		/// 100 * 1024 * 1024.</summary>

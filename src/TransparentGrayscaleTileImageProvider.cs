@@ -45,7 +45,7 @@ namespace Rendario.Applications.Common
 
 		protected override void ClearImage(Bitmap image)
 		{
-			FastImageIO.ClearImage(image);
+			ImageUtilities.ClearImage(image);
 			// Clearing leaves pixels at 0, so after the palette fix a cleared tile is fully
 			// transparent.
 			CorrectPalette(image);
@@ -53,14 +53,14 @@ namespace Rendario.Applications.Common
 
 		protected override Bitmap CopyImage(Bitmap srcImage)
 		{
-			var result = FastImageIO.CopyImage(srcImage);
+			var result = ImageUtilities.CopyImage(srcImage);
 			CorrectPalette(result);
 			return result;
 		}
 
 		protected override Bitmap CopyImage(Bitmap srcImage, Bitmap destImage)
 		{
-			var result = FastImageIO.CopyImage(srcImage, destImage);
+			var result = ImageUtilities.CopyImage(srcImage, destImage);
 			CorrectPalette(result);
 			return result;
 		}

@@ -27,7 +27,7 @@ namespace Rendario.Applications.Common
         public override BitmapSource ConvertDrawnImageToOwnFormat(BitmapSource sourceImage)
         {
             // Only the provider's own format is accepted; no conversion takes place.
-            if (sourceImage.Format != Utilities.ConvertPixelFormat(Format))
+            if (sourceImage.Format != ImageUtilities.ConvertPixelFormat(Format))
             {
                 throw new ArgumentException("Unsupported pixel format: " + sourceImage.Format, "sourceImage");
             }
@@ -36,7 +36,7 @@ namespace Rendario.Applications.Common
 
         protected BitmapSource CopyToTransparent(BitmapSource sourceImage)
         {
-            if (sourceImage.Format != Utilities.ConvertPixelFormat(Format))
+            if (sourceImage.Format != ImageUtilities.ConvertPixelFormat(Format))
             {
                 throw new ArgumentException("Source bitmap must be " + Format);
             }
