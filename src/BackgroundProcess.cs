@@ -232,8 +232,8 @@ namespace Rendario.Applications.Common
         public void Run()
         {
             // The check and the set are two separate lock acquisitions, so two threads calling Run
-            // together can both pass. Nothing in this class sets IsRunning back to false, so a
-            // second Run throws unless a subclass clears it.
+            // together can both pass. IsRunning goes back to false once Finished has been raised,
+            // so a finished process can be run again.
             if (IsRunning)
             {
                 throw new System.NotSupportedException();
@@ -295,6 +295,7 @@ namespace Rendario.Applications.Common
             finally
             {
                 OnFinished();
+                IsRunning = false;
             }
         }       
 
@@ -312,6 +313,7 @@ namespace Rendario.Applications.Common
             finally
             {
                 OnFinished();
+                IsRunning = false;
             }
         }      
 
