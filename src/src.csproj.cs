@@ -267,9 +267,8 @@ namespace Rendario.Applications.Common
 			rtb.Render(viewbox);
 			Output=rtb;
 
-			// The inputs are cleared so the source image is not held between runs; Output keeps
-			// the rendered copy.
-			effect.Input=null;
+			// The source is cleared so it is not held between runs; Output keeps the rendered
+			// copy. The effect is made once and reused, so its Input keeps the implicit input.
 			img.Source=null;
 			rtb=null;
 		}
