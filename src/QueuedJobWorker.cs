@@ -329,6 +329,12 @@ namespace Rendario.Applications.Common
 					throw new InvalidOperationException();
 				}
 				suspended=false;
+				// Jobs enqueued while suspended never started the worker; an empty enqueue starts
+				// it, as EnqueueJobs would have.
+				if(workerThread==null)
+				{
+					EnqueueJobs(new TJob[0]);
+				}
 				if(workerThreadState==WorkerThreadState.Sleeping)
 				{
 					workerThreadState=WorkerThreadState.Running;
