@@ -301,7 +301,7 @@ namespace Rendario.Applications.Common.TilingMath
 
 		private static PointLength RotateForScanRotation(PointLength center, Angle scanRot, PointLength result)
 		{
-			System.Windows.Media.Matrix matrix = new System.Windows.Media.Matrix();
+			System.Windows.Media.Matrix matrix = System.Windows.Media.Matrix.Identity;
 			// Rotation is about the given pivot in degrees, which keeps that pivot fixed.
 			matrix.RotateAt(scanRot.GetValue(AngleUnit.Degrees), center.X.RawValue, center.Y.RawValue);
 			Point pt = new Point(result.X.RawValue, result.Y.RawValue);
