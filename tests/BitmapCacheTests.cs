@@ -127,6 +127,29 @@ namespace Rendario.Applications.Common.Tests
 			Assert.False(cache.IsInvalid("b"));
 		}
 
+		[Fact]
+		public void SwapExchangesEntriesAndClearForgetsInvalidMarks()
+		{
+			var cache = new PerseusBitmapCache(10 * Size4x4);
+			var a = NewBitmap();
+			var b = NewBitmap();
+			cache.Add("a", a);
+			cache.Add("b", b);
+			string key;
+
+			Assert.True(cache.Swap("a", "b"));
+			Assert.True(cache.IsCached(a, out key));
+			Assert.Equal("b", key);
+			Assert.False(cache.Swap("a", "missing"));
+
+			cache.InvalidateAll();
+			Assert.True(cache.IsInvalid("a") && cache.IsInvalid("b"));
+			cache.Clear();
+			Assert.False(cache.IsCached("a"));
+			Assert.Equal(0, cache.CurrentCacheSize);
+			Assert.False(cache.IsInvalid("a"));
+		}
+
 		[Theory]
 		[InlineData(PixelFormat.Format8bppIndexed, 4 * 4 + 1024)]
 		[InlineData(PixelFormat.Format32bppArgb, 4 * 4 * 4 + 1024)]
