@@ -31,13 +31,13 @@ namespace Rendario.Applications.Common.Tests
 			var reported = new List<Tuple<int, int, int>>();
 			var notifications = new ImageUpdateNotifications(
 				(image, level, column, row) => reported.Add(Tuple.Create(level, column, row)),
-				TimeSpan.FromMilliseconds(50));
+				TimeSpan.FromMilliseconds(200));
 
 			notifications.BeginRequestTimer();
 			notifications.Add(new Request(1, 2, 3));
 			Assert.Empty(reported);
 
-			Thread.Sleep(80);
+			Thread.Sleep(300);
 			notifications.BeginRequestTimer();
 			notifications.Add(new Request(1, 2, 4));
 

@@ -47,11 +47,11 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 	rgb = lerp(rgb, ColorMap1Color.rgb * shade.x, inBand.x);
 	rgb = lerp(rgb, ColorMap2Color.rgb * shade.y, inBand.y);
 
-	// An additive channel lets its dark pixels show what lies under it; ZeroIsTransparent makes
-	// pixels whose value is 0 fully transparent.
-	float alpha = lerp(1.0, intensity, IsAdditive);
-	alpha = (value <= 0.0 && ZeroIsTransparent > 0.5) ? 0.0 : alpha;
-
-	// WPF expects premultiplied colour.
-	return float4(rgb * alpha, alpha);
+	// rgb is the light the channel gives, so it is already the premultiplied colour WPF expects.
+	// An opaque channel covers what lies under it; an additive one covers only as much as its
+	// brightest component, so its dark pixels let the layers under it show. ZeroIsTransparent
+	// makes pixels whose value is 0 fully transparent.
+	float alpha = lerp(1.0, max(rgb.r, max(rgb.g, rgb.b)), IsAdditive);
+	float shown = (value <= 0.0 && ZeroIsTransparent > 0.5) ? 0.0 : 1.0;
+	return float4(rgb, alpha) * shown;
 }
