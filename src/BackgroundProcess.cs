@@ -125,8 +125,8 @@ namespace Rendario.Applications.Common
             EventHandler<BackgroundProcessFinishedEventArgs> handler = Finished;
             if (handler != null)
             {
-                // Exception is whatever a subclass stored; an exception thrown out of RunInternal
-                // is not captured here.
+                // Exception is whatever a subclass stored, or the exception thrown out of
+                // RunInternal.
                 handler(this, new BackgroundProcessFinishedEventArgs(Exception));
             }
         }
@@ -239,6 +239,7 @@ namespace Rendario.Applications.Common
                 throw new System.NotSupportedException();
             }
             IsRunning = true;
+            this.Exception = null;
 
             if (useStaThread)
             {
@@ -283,7 +284,8 @@ namespace Rendario.Applications.Common
         #region Private Methods
 
         /// <summary>
-        /// Finished is raised even if RunInternal throws, so listeners always get an end notice.
+        /// Finished is raised even if RunInternal throws, so listeners always get an end notice
+        /// that carries the exception.
         /// </summary>
         private void PrivateRunInternal()
         {
@@ -291,6 +293,10 @@ namespace Rendario.Applications.Common
             {
                 OnStarted();
                 RunInternal();
+            }
+            catch (Exception ex)
+            {
+                this.Exception = ex;
             }
             finally
             {
@@ -300,8 +306,7 @@ namespace Rendario.Applications.Common
         }       
 
         /// <summary>
-        /// Same sequence for the BackgroundWorker path; an exception here goes to the worker's
-        /// completion result, which nothing reads.
+        /// Same sequence for the BackgroundWorker path.
         /// </summary>
         private void PrivateRunInternal(object sender, DoWorkEventArgs e)
         {
@@ -309,6 +314,10 @@ namespace Rendario.Applications.Common
             {
                 OnStarted();
                 RunInternal();
+            }
+            catch (Exception ex)
+            {
+                this.Exception = ex;
             }
             finally
             {

@@ -113,10 +113,10 @@ namespace Rendario.Applications.Common
                 if (srcPath != value)
                 {
                     srcPath = value;
-                    // GetFullPath is computed once here. The relative-path slicing in the copy
-                    // loop depends on this value matching the full paths that ReadDirectory
-                    // collects.
-                    fullSrcPath = Path.GetFullPath(srcPath);
+                    // GetFullPath is computed once here, without a trailing separator. The
+                    // relative-path slicing in the copy loop depends on this value matching the
+                    // full paths that ReadDirectory collects.
+                    fullSrcPath = Path.GetFullPath(srcPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 }
             }
         }
@@ -181,8 +181,8 @@ namespace Rendario.Applications.Common
         }
 
         /// <summary>
-        /// Holds the error from a failed or cancelled copy. It is passed along in
-        /// DirectoryCopyFinishedEventArgs.
+        /// Holds the error from a failed or cancelled copy, cleared when the next copy starts. It is
+        /// passed along in DirectoryCopyFinishedEventArgs.
         /// </summary>
         public Exception Exception
         {
@@ -271,6 +271,7 @@ namespace Rendario.Applications.Common
             }
 
             cancelled = false;
+            Exception = null;
             // Set before Started is raised, so handlers already see the copier as running.
             IsRunning = true;
             copyItems.Clear();
@@ -361,6 +362,7 @@ namespace Rendario.Applications.Common
             }
 
             cancelled = false;
+            Exception = null;
             IsRunning = true;
             copyItems.Clear();
 

@@ -232,8 +232,19 @@ namespace Rendario.Applications.Common
 					{
 						// A false result leaves the job at the head, so the next pass picks it
 						// again. True signals Finished before the job is removed and JobDequeued
-						// fires.
-						if(DoWork(currJob)==true)
+						// fires. A job that throws is logged and removed the same way, so the jobs
+						// behind it still run.
+						bool done;
+						try
+						{
+							done=DoWork(currJob);
+						}
+						catch(Exception err)
+						{
+							Log.WriteException("Exception in QueuedJobWorker<> job", "InternalError", "QueuedJobWorker", err);
+							done=true;
+						}
+						if(done==true)
 						{
 							currJob.Running=false;
 							currJob.Finished.Set();
@@ -346,12 +357,23 @@ namespace Rendario.Applications.Common
 		/* IDisposable support */
 		public void Dispose()
 		{
+			bool stopped;
+			lock(workerQueue)
+			{
+				stopped=workerThreadState==WorkerThreadState.Terminating;
+			}
+			if(!stopped)
+			{
+				Stop();
+			}
 			if(workerThread!=null)
 			{
 				workerThread.DoWork-=new DoWorkEventHandler(workerThread_DoWork);
 				workerThread.Dispose();
 				workerThread=null;
 			}
+			workerThreadFinishedEvent.Dispose();
+			workerThreadWakeupEvent.Dispose();
 		}
 
 		protected TJob PeekFirst()

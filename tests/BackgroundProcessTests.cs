@@ -85,14 +85,20 @@ namespace Rendario.Applications.Common.Tests
 			Assert.Same(failure, finished.Exception);
 		}
 
-		[Fact]
-		public void ThrowingRunInternalStillFinishesAndClearsIsRunning()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ThrowingRunInternalFinishesWithItsExceptionAndTheNextRunWithNone(bool useStaThread)
 		{
-			var process = new Process(false) { Body = p => { throw new InvalidOperationException(); } };
+			var failure = new InvalidOperationException();
+			var process = new Process(useStaThread) { Body = p => { throw failure; } };
 
-			RunAndWait(process);
-
+			Assert.Same(failure, RunAndWait(process).Exception);
+			Assert.Same(failure, process.Exception);
 			Assert.False(process.IsRunning);
+
+			process.Body = p => { };
+			Assert.Null(RunAndWait(process).Exception);
 		}
 
 		[Fact]

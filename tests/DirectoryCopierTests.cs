@@ -66,6 +66,35 @@ namespace Rendario.Applications.Common.Tests
 		}
 
 		[Fact]
+		public void CopyAfterACancelledOneFinishesWithNoException()
+		{
+			var copier = NewCopier();
+			EventHandler<DirectoryCopyStartedEventArgs> cancel = (s, e) => e.CancelHandler(s, EventArgs.Empty);
+			copier.Started += cancel;
+			copier.Run();
+			copier.Started -= cancel;
+			Exception finishedWith = new Exception();
+			copier.Finished += (s, e) => finishedWith = e.Exception;
+
+			copier.Run();
+
+			Assert.Null(finishedWith);
+			Assert.Null(copier.Exception);
+		}
+
+		[Fact]
+		public void SourceWithATrailingSeparatorKeepsTheRelativeNames()
+		{
+			var copier = new DirectoryCopier { SrcPath = source + Path.DirectorySeparatorChar, DestPath = destination };
+
+			copier.Run();
+
+			Assert.Null(copier.Exception);
+			Assert.Equal("a", File.ReadAllText(Path.Combine(destination, "a.txt")));
+			Assert.Equal("c", File.ReadAllText(Path.Combine(destination, "sub", "deeper", "c.txt")));
+		}
+
+		[Fact]
 		public void ExistingDestinationFileSetsTheException()
 		{
 			Directory.CreateDirectory(destination);

@@ -14,6 +14,7 @@ namespace Rendario.Applications.Common.Tests
 		{
 			public int Id;
 			public int FailuresLeft;
+			public bool Throws;
 		}
 
 		private class Worker : QueuedJobWorker<Job>
@@ -39,6 +40,10 @@ namespace Rendario.Applications.Common.Tests
 				}
 				Thread.Sleep(5);
 				Interlocked.Decrement(ref Running);
+				if (job.Throws)
+				{
+					throw new InvalidOperationException();
+				}
 				return job.FailuresLeft-- <= 0;
 			}
 
@@ -71,6 +76,21 @@ namespace Rendario.Applications.Common.Tests
 			Assert.Equal(new[] { 1, 2 }, worker.Dequeued);
 			Assert.Equal(1, worker.MostRunningAtOnce);
 			Assert.False(jobs[0].Running);
+			worker.Stop();
+		}
+
+		[Fact]
+		public void AThrowingJobIsDroppedAndTheJobsBehindItRun()
+		{
+			var worker = new Worker();
+			var jobs = Jobs(1, 2);
+			jobs[0].Throws = true;
+
+			worker.EnqueueJobs(jobs);
+
+			Assert.True(jobs[1].Finished.WaitOne(5000));
+			Assert.Equal(new[] { 1, 2 }, worker.Runs);
+			Assert.True(SpinWait.SpinUntil(() => !worker.IsBusy(), 5000));
 			worker.Stop();
 		}
 
