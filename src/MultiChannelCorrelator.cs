@@ -22,7 +22,7 @@ namespace Rendario.Applications.Common
     /// Blends up to four channel bitmaps on a single STA background thread. Callers block until
     /// their request finishes.
     /// </summary>
-    public class MultiChannelCorrelator : IMultiChannelCorrelator
+    public class MultiChannelCorrelator : IMultiChannelCorrelator, IDisposable
 	{
 		#region Inner Classes
 
@@ -381,13 +381,28 @@ namespace Rendario.Applications.Common
                 this.mixer.Sources.Add(source);
             }
 
-            // Sources are cleared after each run because the mixer is reused across requests.
-            mixer.Run();
-            mixer.Sources.Clear();
+            // Sources are cleared after each run, even a failed one, because the mixer is reused
+            // across requests.
+            try
+            {
+                mixer.Run();
+            }
+            finally
+            {
+                mixer.Sources.Clear();
+            }
 
             mixer.Output.CopyToBitmap(result);
 			if (runGCAfterBlending)
 				GC.Collect();
         }
+
+		/// <summary>
+		/// Ends the worker thread; its buffers and shaders go with this instance.
+		/// </summary>
+		public void Dispose()
+		{
+			quitWorkerThreads.Set();
+		}
 	}
 }

@@ -23,8 +23,8 @@ namespace Rendario.Applications.Common
 
         private bool disposed;         // Flag to indicate whether or not this object is disposed.
         /// <summary>
-        /// Reused Bgra32 target for 16-bit sources; it is recreated only when the requested size
-        /// changes.
+        /// Reused Bgra32 target for 16-bit sources; it is recreated when the requested size
+        /// changes or when it belongs to the thread of an earlier call.
         /// </summary>
         private WriteableBitmap privateWriteableBitmap32b;
         private ImageBuffer privateImageBuffer; // Buffer for taking rawimage into bitmapsource, then copy bitmapsource into writeablebitmap
@@ -90,14 +90,15 @@ namespace Rendario.Applications.Common
         }
 
         /// <summary>
-        /// Returns the cached bitmap when width and height match; otherwise it drops it and
-        /// allocates a new one.
+        /// Returns the cached bitmap when width and height match and it belongs to this thread;
+        /// otherwise it drops it and allocates a new one.
         /// </summary>
         private WriteableBitmap GetWriteableBitmap32b(int height, int width)
         {
             if (privateWriteableBitmap32b != null)
             {
-                if (privateWriteableBitmap32b.PixelHeight != height ||
+                if (!privateWriteableBitmap32b.CheckAccess() ||
+                    privateWriteableBitmap32b.PixelHeight != height ||
                     privateWriteableBitmap32b.PixelWidth != width)
                 {
                     privateWriteableBitmap32b = null;
@@ -201,6 +202,7 @@ namespace Rendario.Applications.Common
                     // The stride is converted from bytes to ushort units because the pointers
                     // below step in ushort elements.
                     int imageStride = buffer.Stride / sizeof(ushort);
+                    preparedImage.Lock();
                     unsafe
                     {
                         ushort* pDestPix = (ushort*)preparedImage.BackBuffer.ToPointer();
@@ -227,6 +229,8 @@ namespace Rendario.Applications.Common
                             pDestPix += (preparedBufferStride / 2);
                         }
                     }
+                    preparedImage.AddDirtyRect(new System.Windows.Int32Rect(0, 0, xPixels, yPixels));
+                    preparedImage.Unlock();
                 }
 
                 return preparedImage;
@@ -279,6 +283,10 @@ namespace Rendario.Applications.Common
             {
                 using (Tiff tiff = Tiff.Open(this.resultFullPath, "w"))
                 {
+                    if (tiff == null)
+                    {
+                        throw new System.IO.IOException("Cannot create " + this.resultFullPath);
+                    }
                     System.Windows.Media.PixelFormat outputPixelFormat = System.Windows.Media.PixelFormats.Rgb24;
                     tiff.SetWidth(imageSize.Width);
                     tiff.SetHeight(imageSize.Height);
@@ -402,6 +410,7 @@ namespace Rendario.Applications.Common
                             Bitmap bit = ImageUtilities.GetBitmap(this.mixer.Output);
 
                             ImageUtilities.Convert32BGRATo24RGBRaster(bit, tiffWriteableBitmap);
+                            bit.Dispose();
                             // Tiles are written by their top-left pixel offset, which is always a
                             // multiple of the tile size.
                             tiff.WriteTile(tiffWriteableBitmap, xx * this.tileImageSize.Width, yy * this.tileImageSize.Height, 0, 0);
