@@ -69,12 +69,13 @@ namespace Rendario.Applications.Common {
 
         private PerseusBitmapCache ImageCache {
             get {
-                // Both 16- and 32-bit disk formats share the 32-bit cache because 16-bit images
-                // are widened to a 32-bit layout on load.
+                // 16-, 24- and 32-bit disk formats share the 32-bit cache; 16-bit images are
+                // widened to a 32-bit layout on load.
                 switch(DiskPixelFormatDepth) {
                     case 8:
                         return imageCache8b;
                     case 16:
+                    case 24:
                         return imageCache32b;
                     case 32:
                         return imageCache32b;
@@ -88,6 +89,8 @@ namespace Rendario.Applications.Common {
             switch(pixelFormat) {
                 case PixelFormat.Format32bppArgb:
                     return 32;
+                case PixelFormat.Format24bppRgb:
+                    return 24;
                 case PixelFormat.Format16bppGrayScale:
                     return 16;
                 case PixelFormat.Format8bppIndexed:
@@ -143,7 +146,12 @@ namespace Rendario.Applications.Common {
                                     // but the request is still removed from the queue.
                                     if (allLoaded) {
                                         var compoundBitmap = CreateImageRecycleCompoundCache();
-                                        thingToDo.RenderCompoundImage(references.Select(r => r.Resource).ToList(), compoundBitmap);
+                                        try {
+                                            thingToDo.RenderCompoundImage(references.Select(r => r.Resource).ToList(), compoundBitmap);
+                                        } catch {
+                                            compoundBitmap.Dispose();
+                                            throw;
+                                        }
                                         UpdateResultCache(thingToDo, compoundBitmap, filesRequired);
                                         imageUpdateNotifications.Add(thingToDo);
                                     }
@@ -413,16 +421,19 @@ namespace Rendario.Applications.Common {
         }
 
         protected virtual ColorPalette CreateGrayscalePalette() {
-            // The palette is built once and shared by every instance through the static field.
+            // The palette is built once and shared by every instance through the static field,
+            // which is set only once its entries are filled.
             if (palette == null) {
+                ColorPalette newPalette;
                 using (var fakeBitmap = new Bitmap(1, 1, PixelFormat.Format8bppIndexed))
-                    palette = fakeBitmap.Palette;
+                    newPalette = fakeBitmap.Palette;
                 // Index 0 is fully transparent black, while indexes 1 through 255 are opaque
                 // greys. Zero-valued pixels therefore become see-through.
-                palette.Entries[0] = Color.FromArgb(0, 0, 0, 0);
+                newPalette.Entries[0] = Color.FromArgb(0, 0, 0, 0);
                 for (var i = 1; i < 256; i++) {
-                    palette.Entries[i] = Color.FromArgb(255, i, i, i);
+                    newPalette.Entries[i] = Color.FromArgb(255, i, i, i);
                 }
+                palette = newPalette;
             }
             return palette;
         }
@@ -536,9 +547,13 @@ namespace Rendario.Applications.Common {
             }
 
             // This path always returns a fresh 32bpp bitmap that the caller owns. It does not
-            // touch the compound cache.
+            // touch the compound cache, and the input copies are disposed once rendered.
             var resultBitmap = new Bitmap(TileSize.Width, TileSize.Height, PixelFormat.Format32bppArgb);
-            imageRenderer.RenderCompoundImage(tempBitmaps, resultBitmap);
+            try {
+                imageRenderer.RenderCompoundImage(tempBitmaps, resultBitmap);
+            } finally {
+                foreach (var bitmap in tempBitmaps) bitmap.Dispose();
+            }
             return resultBitmap;
         }
 
@@ -562,7 +577,12 @@ namespace Rendario.Applications.Common {
                 LoadFilesForRenderer(imageRenderer, out filesRequired, out references, out allLoaded, null);
                 var compoundBitmap = CreateImageRecycleCompoundCache();
 
-                imageRenderer.RenderCompoundImage(references.Select(r => r.Resource).ToList(), compoundBitmap);
+                try {
+                    imageRenderer.RenderCompoundImage(references.Select(r => r.Resource).ToList(), compoundBitmap);
+                } catch {
+                    compoundBitmap.Dispose();
+                    throw;
+                }
                 lock (compoundImageCache) {
                     UpdateResultCache(imageRenderer, compoundBitmap, filesRequired);
                     return compoundImageCache.Get(imageRenderer.Key);

@@ -137,17 +137,19 @@ namespace Rendario.Applications.Common
 
 		/// <summary>
 		/// ColorPalette has no public constructor, so a palette is taken from a 1x1 indexed bitmap
-		/// and its 256 entries are set to opaque gray, i from 0 to 255.
+		/// and its 256 entries are set to opaque gray, i from 0 to 255, before it is shared.
 		/// </summary>
 		public virtual ColorPalette CreateGrayscalePalette()
 		{
 			if (palette == null)
 			{
+				ColorPalette newPalette;
 				using (Bitmap dummy = new Bitmap(1, 1, PixelFormat.Format8bppIndexed)) // needed to create ColorPalette
-					palette = dummy.Palette;
+					newPalette = dummy.Palette;
 
 				for (int i = 0; i < 256; i++)
-					palette.Entries[i] = System.Drawing.Color.FromArgb(255, i, i, i);
+					newPalette.Entries[i] = System.Drawing.Color.FromArgb(255, i, i, i);
+				palette = newPalette;
 			}
 			return palette;
 		}

@@ -14,7 +14,7 @@ namespace Rendario.Applications.Common
 
         /// <summary>
         /// The invalid-key list is not locked by the base cache's lock; the hooks below run inside
-        /// it, but Invalidate and IsInvalid run outside it.
+        /// it, but Invalidate and IsInvalid run outside it, so every use also locks the list.
         /// </summary>
         private IList<string> invalidBitmapKeys = new List<string>();
 
@@ -39,15 +39,18 @@ namespace Rendario.Applications.Common
 
             // pixels * number of bytes in pixels + image overhead
             long size =
-                Image.GetPixelFormatSize(item.PixelFormat) / 8 *
-                item.Width * item.Height + ImageMemoryOverhead;
+                (long)Image.GetPixelFormatSize(item.PixelFormat) *
+                item.Width * item.Height / 8 + ImageMemoryOverhead;
 
             return size;
         }
 
         protected override void OnCleared()
         {
-            invalidBitmapKeys.Clear();
+            lock (invalidBitmapKeys)
+            {
+                invalidBitmapKeys.Clear();
+            }
             base.OnCleared();
         }
 
@@ -56,12 +59,18 @@ namespace Rendario.Applications.Common
             base.OnAdded(uniqueKey, item);
 
             // A key that is added again starts as valid.
-            invalidBitmapKeys.Remove(uniqueKey);
+            lock (invalidBitmapKeys)
+            {
+                invalidBitmapKeys.Remove(uniqueKey);
+            }
         }
 
         protected override void OnRemoved(string uniqueKey)
         {
-            invalidBitmapKeys.Remove(uniqueKey);
+            lock (invalidBitmapKeys)
+            {
+                invalidBitmapKeys.Remove(uniqueKey);
+            }
 
             base.OnRemoved(uniqueKey);
         }
@@ -69,9 +78,12 @@ namespace Rendario.Applications.Common
         protected override void OnMoved(string srcKey, string destKey)
         {
             // The invalid flag follows the entry to its new key.
-            if (invalidBitmapKeys.Remove(srcKey))
+            lock (invalidBitmapKeys)
             {
-                invalidBitmapKeys.Add(destKey);
+                if (invalidBitmapKeys.Remove(srcKey))
+                {
+                    invalidBitmapKeys.Add(destKey);
+                }
             }
 
             base.OnMoved(srcKey, destKey);
@@ -82,9 +94,12 @@ namespace Rendario.Applications.Common
         /// </summary>
         public void Invalidate(string key)
         {
-            if (!invalidBitmapKeys.Contains(key))
+            lock (invalidBitmapKeys)
             {
-                invalidBitmapKeys.Add(key);
+                if (!invalidBitmapKeys.Contains(key))
+                {
+                    invalidBitmapKeys.Add(key);
+                }
             }
         }
 
@@ -106,7 +121,10 @@ namespace Rendario.Applications.Common
         /// </summary>
         public bool IsInvalid(string key)
         {
-            return invalidBitmapKeys.Contains(key);
+            lock (invalidBitmapKeys)
+            {
+                return invalidBitmapKeys.Contains(key);
+            }
         }
     }
 }

@@ -81,6 +81,11 @@ namespace Rendario.Applications.Common
         {
             lock (cacheSyncRoot)
             {
+                foreach (var kvp in cache)
+                {
+                    kvp.Value.Dispose();
+                }
+
                 cache.Clear();
                 CurrentCacheSize = 0;
                 OnCleared();
@@ -246,15 +251,13 @@ namespace Rendario.Applications.Common
             {
                 if (cache.ContainsKey(key1) && cache.ContainsKey(key2))
                 {
-                    // Both entries are read before the second Add, so the keys simply exchange
-                    // their entries.
+                    // Both entries are read before either key is reassigned, so the keys simply
+                    // exchange their entries, and a key swapped with itself keeps its entry.
                     var entry1 = cache[key1];
-                    cache.Remove(key1);
                     var entry2 = cache[key2];
-                    cache.Remove(key2);
 
-                    cache.Add(key1, entry2);
-                    cache.Add(key2, entry1);
+                    cache[key1] = entry2;
+                    cache[key2] = entry1;
 
                     OnSwapped(key1, key2);
                     return true;

@@ -1083,8 +1083,12 @@ namespace Rendario.Applications.Common
                 if (this.keepTopmost && newLevel == 0)
                 {
                     // Pins the moved tile at once so it cannot be evicted before a reload would
-                    // pin it. The pin is taken even when no entry exists, in which case it is
-                    // null.
+                    // pin it, releasing any earlier pin. The pin is taken even when no entry
+                    // exists, in which case it is null.
+                    if (this.topmostImageReference != null)
+                    {
+                        this.topmostImageReference.Dispose();
+                    }
                     this.topmostImageReference = this.imageCache.Get(newKey);
                 }
 
@@ -1264,12 +1268,20 @@ namespace Rendario.Applications.Common
         /// <summary>
         /// Signals the load thread to stop but does not wait for it; a load already running
         /// finishes and may raise its event after Dispose returns. A shared cache is left to its
-        /// owner.
+        /// owner, with the topmost pin released.
         /// </summary>
         public void Dispose()
         {
             lock (this.quitLock)
             {
+                lock (this.imageCache)
+                {
+                    if (this.topmostImageReference != null)
+                    {
+                        this.topmostImageReference.Dispose();
+                        this.topmostImageReference = null;
+                    }
+                }
                 if (this.privateCache)
                 {
                     this.imageCache.Dispose();

@@ -86,17 +86,20 @@ namespace Rendario.Applications.Common
         {
             // The palette is built once and shared by all instances through the static field;
             // Bitmap.Palette returns a copy, so the loop edits that copy before it is assigned.
+            // The field is set only once the entries are filled.
             if (palette == null)
             {
+                ColorPalette newPalette;
                 using (var bitmap = new Bitmap(1, 1, PixelFormat.Format8bppIndexed))
                 {
-                    palette = bitmap.Palette;
+                    newPalette = bitmap.Palette;
                 }
 
                 for (int ix = 0; ix < 256; ++ix)
                 {
-                    palette.Entries[ix] = Color.FromArgb(255, ix, ix, ix);
+                    newPalette.Entries[ix] = Color.FromArgb(255, ix, ix, ix);
                 }
+                palette = newPalette;
             }
             return palette;
         }

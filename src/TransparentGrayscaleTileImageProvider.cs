@@ -68,21 +68,23 @@ namespace Rendario.Applications.Common
 		public override ColorPalette CreateGrayscalePalette()
 		{
 			// Lazy fill without locking; two threads may both build it, but they produce the same
-			// entries.
+			// entries, and the field is set only once they are filled.
 			if (palette == null)
 			{
+				ColorPalette newPalette;
 				using (var bitmap = new Bitmap(1, 1, System.Drawing.Imaging.PixelFormat.Format8bppIndexed))
 				{
-					palette = bitmap.Palette;
+					newPalette = bitmap.Palette;
 				}
 
 				// Index 0 is transparent; indices 1 to 255 are opaque grays with value equal to
 				// index, e.g. index 40 is (40,40,40).
-				palette.Entries[0] = System.Drawing.Color.FromArgb(0, 0, 0, 0);
+				newPalette.Entries[0] = System.Drawing.Color.FromArgb(0, 0, 0, 0);
 				for (var i = 1 ; i < 256 ; i++)
 				{
-					palette.Entries[i] = System.Drawing.Color.FromArgb(255, i, i, i);
+					newPalette.Entries[i] = System.Drawing.Color.FromArgb(255, i, i, i);
 				}
+				palette = newPalette;
 			}
 
 			return palette;

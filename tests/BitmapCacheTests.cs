@@ -75,6 +75,16 @@ namespace Rendario.Applications.Common.Tests
 		}
 
 		[Fact]
+		public void OneBitPixelsAreCountedByTheirBits()
+		{
+			var cache = new PerseusBitmapCache(1100);
+
+			Assert.False(cache.Add("a", new Bitmap(64, 64, PixelFormat.Format1bppIndexed)));
+			Assert.True(cache.Add("b", new Bitmap(16, 4, PixelFormat.Format1bppIndexed)));
+			Assert.Equal(16 * 4 / 8 + 1024, cache.CurrentCacheSize);
+		}
+
+		[Fact]
 		public void GetFreeItemReturnsNothingWhileThereIsRoom()
 		{
 			var cache = new PerseusBitmapCache(3 * Size4x4);
@@ -141,6 +151,9 @@ namespace Rendario.Applications.Common.Tests
 			Assert.True(cache.IsCached(a, out key));
 			Assert.Equal("b", key);
 			Assert.False(cache.Swap("a", "missing"));
+			Assert.True(cache.Swap("a", "a"));
+			Assert.True(cache.IsCached(b, out key));
+			Assert.Equal("a", key);
 
 			cache.InvalidateAll();
 			Assert.True(cache.IsInvalid("a") && cache.IsInvalid("b"));
@@ -148,6 +161,7 @@ namespace Rendario.Applications.Common.Tests
 			Assert.False(cache.IsCached("a"));
 			Assert.Equal(0, cache.CurrentCacheSize);
 			Assert.False(cache.IsInvalid("a"));
+			Assert.Throws<ArgumentException>(() => a.Width);
 		}
 
 		[Theory]
