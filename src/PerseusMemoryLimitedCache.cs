@@ -496,13 +496,7 @@ namespace Rendario.Applications.Common
                     // already be finalized.
                     if (disposing && cache != null)
                     {
-                        foreach (var kvp in cache)
-                        {
-                            kvp.Value.Dispose();
-                        }
-
-                        cache.Clear();
-                        OnCleared();
+                        Clear();
                     }
 
                     // After disposal the cache field is null, so later calls that use it throw.
