@@ -60,8 +60,8 @@ namespace Rendario.Applications.Common {
             quitWorkerThreads = new ManualResetEvent(false);
             imageLoadRequestQueue = new Queue<string, ImageRenderer>();
             // The counter only makes thread names distinct; it is not incremented atomically.
-            var threadName = threadNameId++;
-            imageLoadThread = new Thread(ImageLoadThread) {Name = "ComputedTileImageProvider_Pyramid_ImageLoadThread" + threadName, IsBackground = true};
+            var threadIndex = threadNameId++;
+            imageLoadThread = new Thread(ImageLoadThread) {Name = "ComputedTileImageProvider_Pyramid_ImageLoadThread" + threadIndex, IsBackground = true};
             // The worker thread runs as STA because it creates WPF imaging objects.
             imageLoadThread.SetApartmentState(ApartmentState.STA);
             imageLoadThread.Start();
@@ -131,32 +131,32 @@ namespace Rendario.Applications.Common {
                         quitWorker = true;
                         break;
                     case 1: //do work
-                        ImageRenderer thingToDo;
+                        ImageRenderer renderer;
                         do {
                             lock (imageLoadRequestQueue)
-                                thingToDo = imageLoadRequestQueue.GetLast();
-                            if (thingToDo != null) {
+                                renderer = imageLoadRequestQueue.GetLast();
+                            if (renderer != null) {
                                 Reference<Bitmap>[] references = null;
                                 try {
                                     imageUpdateNotifications.BeginRequestTimer();
                                     IList<string> filesRequired;
                                     bool allLoaded;
-                                    LoadFilesForRenderer(thingToDo, out filesRequired, out references, out allLoaded, imageUpdateNotifications);
+                                    LoadFilesForRenderer(renderer, out filesRequired, out references, out allLoaded, imageUpdateNotifications);
                                     // When any input could not be obtained, nothing is rendered,
                                     // but the request is still removed from the queue.
                                     if (allLoaded) {
                                         var compoundBitmap = CreateImageRecycleCompoundCache();
                                         try {
-                                            thingToDo.RenderCompoundImage(references.Select(r => r.Resource).ToList(), compoundBitmap);
+                                            renderer.RenderCompoundImage(references.Select(r => r.Resource).ToList(), compoundBitmap);
                                         } catch {
                                             compoundBitmap.Dispose();
                                             throw;
                                         }
-                                        UpdateResultCache(thingToDo, compoundBitmap, filesRequired);
-                                        imageUpdateNotifications.Add(thingToDo);
+                                        UpdateResultCache(renderer, compoundBitmap, filesRequired);
+                                        imageUpdateNotifications.Add(renderer);
                                     }
                                     lock (imageLoadRequestQueue)
-                                        imageLoadRequestQueue.Remove(thingToDo);
+                                        imageLoadRequestQueue.Remove(renderer);
                                 } catch(Exception ex) {
                                     // Pending notifications are flushed first so tiles that
                                     // completed before this failure are still reported.
@@ -164,14 +164,14 @@ namespace Rendario.Applications.Common {
                                     // Post-decrement means a renderer is retried while RetryCount
                                     // is still positive. With the initial value of 3, a tile can
                                     // fail four times before it is dropped from the queue.
-                                    if (thingToDo.RetryCount-- <= 0) {
+                                    if (renderer.RetryCount-- <= 0) {
                                         lock (imageLoadRequestQueue)
-                                            imageLoadRequestQueue.Remove(thingToDo);
+                                            imageLoadRequestQueue.Remove(renderer);
                                     }
                                     // Errors are raised only for requests that are still current,
                                     // so stale tiles do not surface errors to listeners.
-                                    if (thingToDo.StillCurrent)
-                                        OnQueuedImageError(ex, thingToDo.Level, thingToDo.Column, thingToDo.Row);
+                                    if (renderer.StillCurrent)
+                                        OnQueuedImageError(ex, renderer.Level, renderer.Column, renderer.Row);
                                 } finally {
                                     if (references != null) {
                                         foreach (var reference in references) {
@@ -192,7 +192,7 @@ namespace Rendario.Applications.Common {
                             // Checks for a quit request between items without blocking, so a long
                             // queue does not delay shutdown.
                             quitWorker = quitWorkerThreads.WaitOne(0);
-                        } while (thingToDo != null && quitWorker == false);
+                        } while (renderer != null && quitWorker == false);
                         imageUpdateNotifications.Flush();
                         break;
                     default:
@@ -494,19 +494,19 @@ namespace Rendario.Applications.Common {
                     return ImageCacheState.CachedComplete;
             }
 
-            // Despite its name, missingFiles stays true only when every required file is already
-            // cached. Only then does PermitShadersOnUIThread report the tile as complete.
-            var missingFiles = true;
+            // Only when every required file is already cached does PermitShadersOnUIThread report
+            // the tile as complete.
+            var allFilesCached = true;
             var existFiles = false;
             foreach (var file in renderer.GetFilesRequired()) {
                 var imageCache = ImageCache;
                 lock (imageCache)
                     if (imageCache.IsCached(file) == false)
-                        missingFiles = false;
+                        allFilesCached = false;
                 if (File.Exists(file))
                     existFiles = true;
             }
-            if (PermitShadersOnUIThread && missingFiles) 
+            if (PermitShadersOnUIThread && allFilesCached) 
                 return ImageCacheState.CachedComplete;
             if (existFiles)
                 return ImageCacheState.FilesExist;

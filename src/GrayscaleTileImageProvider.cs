@@ -13,7 +13,6 @@ using BmpRectangle = System.Drawing.Rectangle;
 using BmpSize = System.Drawing.Size;
 using BmpPoint = System.Drawing.Point;
 using BmpMatrix = System.Drawing.Drawing2D.Matrix;
-using Rendario.Applications.Common.PyramidSupport;
 using Rendario.Applications.Common.Pyramid;
 using WpfImages = System.Windows.Media.Imaging;
 using DrawImage = System.Drawing.Image;
