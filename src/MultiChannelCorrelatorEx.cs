@@ -37,7 +37,7 @@ namespace Rendario.Applications.Common
                         renderBatch.Add(new ImageToBlend(lastOutput, 32, new ChannelParameters{IsVisible=true, IsAdditive=true}));
                     }
 
-                    while(renderBatch.Count < 4 && inputs.Any())
+                    while(renderBatch.Count < MultiChannelCorrelator.MaxChannelsPixelShadersCanBlend && inputs.Any())
                     {
                         renderBatch.Add(inputs.Dequeue());
                     }
@@ -90,8 +90,7 @@ namespace Rendario.Applications.Common
         /// </summary>
         private void RenderMineralBatch(IList<ImageToBlend> inputImages, Bitmap output)
         {
-            Trace.Assert(inputImages.Count <= 4);
-            IMultiChannelCorrelator multiChannelShaderPipeline = _multiChannelCorrelator;
+            Trace.Assert(inputImages.Count <= MultiChannelCorrelator.MaxChannelsPixelShadersCanBlend);
 
             MultiChannelCorrelator.ChannelImageRecord[] inputs = 
                 inputImages.Select(ConvertToChannelImageRecord).ToArray();
@@ -109,7 +108,7 @@ namespace Rendario.Applications.Common
             // A fresh id is created for every batch, so no two batches share one.
             Guid id = Guid.NewGuid();
 
-            multiChannelShaderPipeline.CreateMultiChannel(id, inputs, preProcessParams, output);
+            _multiChannelCorrelator.CreateMultiChannel(id, inputs, preProcessParams, output);
         }
 
         private static MultiChannelCorrelator.ChannelImageRecord ConvertToChannelImageRecord(ImageToBlend input)

@@ -258,7 +258,7 @@ namespace Rendario.Applications.Common
             colors[3] = System.Windows.Media.Colors.Yellow;
 
             // Channels beyond the fourth are never rendered here.
-            int numEffectsNeeded = 4;
+            int numEffectsNeeded = MultiChannelCorrelator.MaxChannelsPixelShadersCanBlend;
             if (channelRawImages != null &&
                 channelRawImages.Count < numEffectsNeeded)
             {
@@ -298,7 +298,7 @@ namespace Rendario.Applications.Common
                     tiff.SetPixelFormat(outputPixelFormat);
                     tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
 
-                    byte[] tiffWriteableBitmap = this.GetTileRaster(this.tileImageSize.Height, this.tileImageSize.Width);
+                    byte[] tileRaster = this.GetTileRaster(this.tileImageSize.Height, this.tileImageSize.Width);
 
                     // Tile counts are rounded up, so a 5000-pixel width gives 3 tiles across and
                     // the last one covers 904 pixels.
@@ -409,11 +409,11 @@ namespace Rendario.Applications.Common
 
                             Bitmap bit = ImageUtilities.GetBitmap(this.mixer.Output);
 
-                            ImageUtilities.Convert32BGRATo24RGBRaster(bit, tiffWriteableBitmap);
+                            ImageUtilities.Convert32BGRATo24RGBRaster(bit, tileRaster);
                             bit.Dispose();
                             // Tiles are written by their top-left pixel offset, which is always a
                             // multiple of the tile size.
-                            tiff.WriteTile(tiffWriteableBitmap, xx * this.tileImageSize.Width, yy * this.tileImageSize.Height, 0, 0);
+                            tiff.WriteTile(tileRaster, xx * this.tileImageSize.Width, yy * this.tileImageSize.Height, 0, 0);
                         }
                     }
                 }
