@@ -68,11 +68,11 @@ namespace Rendario.Applications.Common
             get
             {
                 bool aquired = false;
-                bool isr = false;
+                bool running = false;
                 try
                 {
                     Monitor.Enter(isRunningLock, ref aquired);
-                    isr = isRunning;
+                    running = isRunning;
                 }
                 finally
                 {
@@ -82,7 +82,7 @@ namespace Rendario.Applications.Common
                     }
                 }
 
-                return isr;
+                return running;
             }
             set
             {
@@ -136,11 +136,11 @@ namespace Rendario.Applications.Common
             get
             {
                 bool aquired = false;
-                bool ic = false;
+                bool cancelled = false;
                 try
                 {
                     Monitor.Enter(syncCancel, ref aquired);
-                    ic = cancel;
+                    cancelled = cancel;
                 }
                 finally
                 {
@@ -150,7 +150,7 @@ namespace Rendario.Applications.Common
                     }
                 }
 
-                return ic;
+                return cancelled;
             }
         }
 
