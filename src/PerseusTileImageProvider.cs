@@ -370,7 +370,7 @@ namespace Rendario.Applications.Common
         /// </summary>
         private Bitmap LoadImage(string fullPath)
         {
-            BitmapSource decoder;
+            BitmapSource bitmapSource;
 
             using (System.IO.Stream inStream = new System.IO.FileStream(fullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
             {
@@ -410,12 +410,12 @@ namespace Rendario.Applications.Common
                         throw new Exception("Unknown image format.");
                 }
 
-                decoder = bitmapDecoder.Frames[0];
+                bitmapSource = bitmapDecoder.Frames[0];
             }
 
-            decoder = ConvertLoadedImageToOwnFormat(decoder);
+            bitmapSource = ConvertLoadedImageToOwnFormat(bitmapSource);
 
-            return ImageUtilities.GetBitmap(decoder);
+            return ImageUtilities.GetBitmap(bitmapSource);
         }
 
         /// <summary>
@@ -424,7 +424,7 @@ namespace Rendario.Applications.Common
         /// </summary>
         private Reference<Bitmap> LoadImageRecycleCache(string fullPath, bool keepAsTopmost)
         {
-            BitmapSource decoder;
+            BitmapSource bitmapSource;
 
             using (System.IO.Stream inStream = new System.IO.FileStream(fullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
             {
@@ -462,13 +462,13 @@ namespace Rendario.Applications.Common
                         throw new Exception("Unknown image format.");
                 }
 
-                decoder = bitmapDecoder.Frames[0];
+                bitmapSource = bitmapDecoder.Frames[0];
             }
 
-            decoder = ConvertLoadedImageToOwnFormat(decoder);
+            bitmapSource = ConvertLoadedImageToOwnFormat(bitmapSource);
 
             BitmapValidator validator = new BitmapValidator(
-                new Size(decoder.PixelWidth, decoder.PixelHeight),
+                new Size(bitmapSource.PixelWidth, bitmapSource.PixelHeight),
                 this.Format);
             Bitmap imageToLoadInto;
 
@@ -483,12 +483,12 @@ namespace Rendario.Applications.Common
 
             if (imageToLoadInto == null)
             {
-                imageToLoadInto = this.CreateImage(new Size(decoder.PixelWidth, decoder.PixelHeight));
+                imageToLoadInto = this.CreateImage(new Size(bitmapSource.PixelWidth, bitmapSource.PixelHeight));
             }
 
             // The copy happens outside the cache lock; imageToLoadInto is not yet in the cache, so
             // no other thread can see it half written.
-            ImageUtilities.CopyToBitmap(decoder, imageToLoadInto);
+            ImageUtilities.CopyToBitmap(bitmapSource, imageToLoadInto);
 
             lock(this.imageCache)
             {
@@ -954,27 +954,27 @@ namespace Rendario.Applications.Common
 
             bit = this.ConvertSavedImageToDiskFormat(bit);
 
-            BitmapEncoder imageFormat = null;
+            BitmapEncoder encoder = null;
             // Known extensions use WPF encoders with the converted pixels; any other extension is
             // written by Bitmap.Save from the original image, with no conversion to DiskFormat.
             switch (Path.GetExtension(filename).ToLower())
             {
                 case ".png":
-                    imageFormat = new PngBitmapEncoder();
+                    encoder = new PngBitmapEncoder();
                     break;
                 case ".tif":
                 case ".tiff":
-                    imageFormat = new TiffBitmapEncoder()
+                    encoder = new TiffBitmapEncoder()
                     {
                         Compression = tiffCompression
                     };
                     break;
                 case ".bmp":
-                    imageFormat = new BmpBitmapEncoder();
+                    encoder = new BmpBitmapEncoder();
                     break;
                 case ".jpg":
                 case ".jpeg":
-                    imageFormat = new JpegBitmapEncoder();
+                    encoder = new JpegBitmapEncoder();
                     break;
                 default:
                     // for any other extension use the Bitmap.Save method
@@ -982,9 +982,9 @@ namespace Rendario.Applications.Common
                     break;
             }
 
-            if (imageFormat != null)
+            if (encoder != null)
             {
-                imageFormat.Frames.Add(BitmapFrame.Create(bit));
+                encoder.Frames.Add(BitmapFrame.Create(bit));
 
                 // Up to 4 attempts, 2 seconds apart, for a file briefly held open elsewhere; the
                 // last failure is rethrown.
@@ -996,7 +996,7 @@ namespace Rendario.Applications.Common
                     {
                         using (var stream = new System.IO.FileStream(filename, System.IO.FileMode.Create))
                         {
-                            imageFormat.Save(stream);
+                            encoder.Save(stream);
                             saved = true;
                         }
                     }
