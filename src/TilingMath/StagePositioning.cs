@@ -239,13 +239,13 @@ namespace Rendario.Applications.Common.TilingMath
 			}
 			// Each tile beyond the first adds its width minus the overlap: with a total of 280, a
 			// width of 100 and 10% overlap, (280-10)/(100-10) gives exactly 3.
-			decimal ceilmore = ((decimal) totalWidth.RawValue - chopped) /
+			decimal exactTileCount = ((decimal) totalWidth.RawValue - chopped) /
 				((decimal) tileWidth.RawValue - chopped);
 
 			// Truncating to two decimals before the ceiling stops tiny rounding excesses, such as
 			// 3.004, from adding an extra tile. A result of zero or less, as when the region is
 			// smaller than the overlap, becomes a single tile.
-			int result = (int) Math.Ceiling(Math.Truncate(ceilmore * 10 * 10) / 100);
+			int result = (int) Math.Ceiling(Math.Truncate(exactTileCount * 10 * 10) / 100);
 
 			return result <= 0 ? 1 : (uint) result;
 		}
