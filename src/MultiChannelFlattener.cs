@@ -309,16 +309,16 @@ namespace Rendario.Applications.Common
                     {
                         for (int xx = 0; xx < nxTiles; ++xx)
                         {
-                            Rectangle src_donor = new Rectangle(xx * this.tileImageSize.Width, yy * this.tileImageSize.Height, this.tileImageSize.Width, this.tileImageSize.Height);
+                            Rectangle sourceRect = new Rectangle(xx * this.tileImageSize.Width, yy * this.tileImageSize.Height, this.tileImageSize.Width, this.tileImageSize.Height);
                             // Edge tiles are clipped to the image bounds when copying the source.
                             // The tile buffer and the written tile still stay 2048 by 2048.
-                            if (src_donor.Right > this.imageSize.Width)
+                            if (sourceRect.Right > this.imageSize.Width)
                             {
-                                src_donor.Width = this.imageSize.Width - src_donor.X;
+                                sourceRect.Width = this.imageSize.Width - sourceRect.X;
                             }
-                            if (src_donor.Bottom > this.imageSize.Height)
+                            if (sourceRect.Bottom > this.imageSize.Height)
                             {
-                                src_donor.Height = this.imageSize.Height - src_donor.Y;
+                                sourceRect.Height = this.imageSize.Height - sourceRect.Y;
                             }
 
                             for (int i = 0; i < numEffectsNeeded; ++i)
@@ -331,7 +331,7 @@ namespace Rendario.Applications.Common
                                 ImageBuffer tempImageBuffer = GetTileImageBuffer(this.tileImageSize.Height,
                                     this.tileImageSize.Width,
                                     ImageUtilities.ConvertPixelFormat(currRawImg.Descriptor));
-                                ImageUtilities.CopySubImage(currRawImg, src_donor, tempImageBuffer);
+                                ImageUtilities.CopySubImage(currRawImg, sourceRect, tempImageBuffer);
 
                                 BitmapSource bitmapSource = ImageUtilities.GetBitmapSource(tempImageBuffer);
                                 BitmapSource shaderSource = this.PrepareImageForShader(bitmapSource);
