@@ -101,10 +101,9 @@ namespace Rendario.Applications.Common
 				throw new Exception("Shader can have at most four sources assigned.");
 
 			// first source draws to channel 1 of ChannelMixer
-			ImageSource source1 = this.Sources[0].BitmapSource;
 			// The first source is the image's own content, which the effect receives as its
 			// implicit input, so it needs no brush.
-			this.img.Source = source1;
+			this.img.Source = this.Sources[0].BitmapSource;
 
 			// A fresh effect per run ensures that inputs, opacities and additive flags left over
 			// from a previous run with more sources do not leak into this one.
